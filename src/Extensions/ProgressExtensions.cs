@@ -61,6 +61,14 @@ public static partial class Progress
         return new ProgressAction<TValue>(report);
     }
 
+    /// <summary>
+    /// Reports value mapped linearly into min..max: 0 gives min and 1 gives max.
+    /// </summary>
+    public static void ReportLerp<T>(this IProgress<T> target, T value, T min, T max) where T : INumber<T>
+    {
+        target.Report(min + (max - min) * value);
+    }
+
     private class ProgressTransform<TSource, TTarget> : IProgress<TSource>
     {
         private IProgress<TTarget> _target;

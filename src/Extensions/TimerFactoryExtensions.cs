@@ -3,9 +3,6 @@ using System.Threading;
 
 namespace Eltador.Integration.Extensions;
 
-/// <summary>
-/// The factory argument is not used; every timer is a System.Threading.Timer.
-/// </summary>
 public static class TimerFactoryExtensions
 {
     private static readonly TimeSpan InfiniteDelay = Timeout.InfiniteTimeSpan;
@@ -14,17 +11,17 @@ public static class TimerFactoryExtensions
     {
         // Infinite due time and period create the timer disarmed, so it fires only after Change is
         // called.
-        return new Timer(_ => callback(), null, InfiniteDelay, InfiniteDelay);
+        return factory.Create(_ => callback(), null, InfiniteDelay, InfiniteDelay);
     }
     
     public static ITimer Create(this ITimerFactory factory, Action callback, TimeSpan dueTime, TimeSpan period)
     {
-        return new Timer(_ => callback(), null, dueTime, period);
+        return factory.Create(_ => callback(), null, dueTime, period);
     }
     
     public static ITimer Create<T>(this ITimerFactory factory, Action<T> callback, T state, TimeSpan dueTime, TimeSpan period)
     {
         // state is boxed as object and cast back to T on each tick.
-        return new Timer(s => callback((T)s!), state, dueTime, period);
+        return factory.Create(s => callback((T)s!), state, dueTime, period);
     }
 }

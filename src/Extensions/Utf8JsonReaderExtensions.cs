@@ -146,15 +146,16 @@ public static class Utf8JsonReaderExtensions
             return element;
         }
 
-        // Unlike the other readers this does not advance, so the caller must call Read to move
-        // from the name onto its value.
+        // Like the other readers this advances, from the name onto its value.
         public string ReadPropertyName()
         {
             if (reader.TokenType != JsonTokenType.PropertyName)
             {
                 throw new InvalidOperationException($"Expected a {JsonTokenType.PropertyName} token but got, {reader.TokenType}.");
             }
-            return reader.GetString()!;
+            string element = reader.GetString()!;
+            reader.Read();
+            return element;
         }
 
         public void ReadStartArray()

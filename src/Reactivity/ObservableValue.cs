@@ -9,6 +9,13 @@ namespace Eltador.Integration.Reactivity
 		private readonly Lock _lock;
 		private readonly List<IObserver<T>> _observers;
 		private bool _completed;
+
+		public ObservableValue(T value)
+		{
+			_lock = new Lock();
+			_observers = [];
+			Current = value;
+		}
         
 		/// <summary>
 		/// Holds a final value; subscribers with immediate get it followed by OnCompleted.

@@ -744,14 +744,14 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
     }
 
     /// <summary>
-    /// Returns the entry locked by the caller. The file is read only for an entry that was already
-    /// in the map and whose file exists. Otherwise the entry is returned as found.
+    /// Returns the entry locked by the caller. The file is read only for an entry that this call
+    /// added to the map and whose file exists. Otherwise the entry is returned as found.
     /// </summary>
     private async Task<StorageEntry<TContent>> LoadEntryAsync<TContent>(String key, CancellationToken cancellationToken = default)
     {
-        (StorageEntry<TContent> entry, Boolean isNew) = await EnsureEntryAsync<TContent>(key, cancellationToken).ConfigureAwait(false);
+        (StorageEntry<TContent> entry, Boolean exists) = await EnsureEntryAsync<TContent>(key, cancellationToken).ConfigureAwait(false);
 
-        if (isNew || !_fileSystemProvider.Exists(entry.Path))
+        if (exists || !_fileSystemProvider.Exists(entry.Path))
         {
             return entry;
         }
@@ -792,9 +792,9 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
                 _fileSystemProvider.Delete(entry.Path);
             }
 
-            // This uses the caller's token. If it is cancelled here, the file is already deleted
-            // and the finally still disposes the entry.
-            await _entryMapLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            // Not the caller's token: the entry must always leave the map before the finally
+            // disposes it, even when the caller has already been cancelled.
+            await _entryMapLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 _entryMap.Remove(entry.Key);
