@@ -34,10 +34,10 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         private SemaphoreSlim? _semaphore = new(0, 1);
 
         /// <summary>
-        /// Throws ObjectDisposedException once the entry has been disposed. EnsureEntryAsync
-        /// catches that and retries the lookup.
+        /// Throws ObjectDisposedException once the entry has been disposed, also to a call that was
+        /// already waiting. EnsureEntryAsync catches that and retries the lookup.
         /// </summary>
-        public ValueTask LockAsync(CancellationToken cancellationToken = default)
+        public async ValueTask LockAsync(CancellationToken cancellationToken = default)
         {
             SemaphoreSlim? semaphore = Volatile.Read(ref _semaphore);
                    
@@ -48,17 +48,21 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
 
             // A zero-timeout Wait takes the free lock synchronously, so the uncontended path
             // allocates no Task.
-            if (semaphore.Wait(0, cancellationToken))
+            if (!semaphore.Wait(0, cancellationToken))
             {
-                return ValueTask.CompletedTask;
+                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            return new ValueTask(semaphore.WaitAsync(cancellationToken));
+            if (Volatile.Read(ref _semaphore) == null)
+            {
+                // Woken by Dispose: the lock is handed on, so the next waiter wakes and throws too.
+                semaphore.Release();
+                throw new ObjectDisposedException(nameof(SemaphoreSlim));
+            }
         }
 
         /// <summary>
-        /// Releasing may race with Dispose from a concurrent removal. A disposed semaphore is
-        /// ignored, because a removed entry needs no unlocking.
+        /// A removed entry has no semaphore and is ignored, because it needs no unlocking.
         /// </summary>
         public void Release()
         {
@@ -75,7 +79,8 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         public void Dispose()
         {
             // Exchange makes disposal happen once, and later LockAsync calls see null and throw.
-            Interlocked.Exchange(ref _semaphore, null)?.Dispose();
+            // The semaphore is released, not disposed, because disposing does not wake waiters.
+            Interlocked.Exchange(ref _semaphore, null)?.Release();
             State = StorageEntryState.Disposed;
             Content = default;
         }
@@ -702,9 +707,10 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
                 {
                     // The map lock is dropped before waiting on the entry lock. Holding it while
                     // waiting would block every other key behind one busy key.
+                    // The entry is read first, while a removal cannot clear the slot.
+                    StorageEntry<TContent> entry = (StorageEntry<TContent>) value!;
                     _entryMapLock.Release();
                     hasLock = false;
-                    StorageEntry<TContent> entry = (StorageEntry<TContent>) value!;
                     try
                     {
                         await entry.LockAsync(cancellationToken).ConfigureAwait(false);
@@ -808,8 +814,8 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         }
         finally
         {
-            // Disposing is what wakes waiters: their LockAsync throws ObjectDisposedException, and
-            // they retry through EnsureEntryAsync.
+            // Disposing is what wakes waiters, one after another: their LockAsync throws
+            // ObjectDisposedException, and they retry through EnsureEntryAsync.
             entry.Dispose();
         }
     }

@@ -71,4 +71,34 @@ public sealed class StorageTests : IDisposable
         }, cancellation.Token));
         Assert.Equal(2, await Task.Run(() => storage.GetOrAddAsync("k", 2)).WaitAsync(TimeSpan.FromSeconds(10)));
     }
+
+    [Fact]
+    public async Task WaitingCallsCompleteWhenTheHolderFailsAndRemovesTheEntry()
+    {
+        var storage = NewStorage();
+        var failing = new TaskCompletionSource<int>();
+        var holder = storage.GetOrAddAsync("k", _ => failing.Task);
+        var adding = storage.GetOrAddAsync("k", 3);
+        var reading = storage.TryGetAsync<int>("k");
+        failing.SetException(new InvalidOperationException());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => holder);
+        Assert.Equal(3, await adding.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal((true, 3), await reading.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task OverlappingRemoveAndTryGetCallsOnOneKeyEndWithoutError()
+    {
+        // The test host keeps a pool thread busy; more threads make the tasks really overlap.
+        ThreadPool.SetMinThreads(8, 8);
+        var storage = NewStorage();
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(i => Task.Run(async () =>
+        {
+            for (int n = 0; n < 20000; n++)
+            {
+                if (i % 2 == 0) await storage.RemoveAsync<int>("busy");
+                else await storage.TryGetAsync<int>("busy");
+            }
+        }))).WaitAsync(TimeSpan.FromSeconds(30));
+    }
 }
