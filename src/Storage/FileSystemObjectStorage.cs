@@ -66,14 +66,7 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         /// </summary>
         public void Release()
         {
-            SemaphoreSlim? semaphore = Volatile.Read(ref _semaphore);
-            try
-            {
-                semaphore?.Release();
-            }
-            catch (ObjectDisposedException)
-            {
-            }
+            Volatile.Read(ref _semaphore)?.Release();
         }
 
         public void Dispose()
