@@ -72,9 +72,9 @@ namespace Eltador.Integration.Reactivity
 
 		private void UpdateCore(T value)
 		{
-			// Observers must not subscribe or unsubscribe from inside OnNext on another
-			// thread-free path; same-thread reentry would modify the list during enumeration.
-			foreach (IObserver<T> observer in _observers)
+			// A copy is enumerated, so an observer may subscribe or unsubscribe from inside OnNext
+			// on the same thread; the change applies from the next push.
+			foreach (IObserver<T> observer in _observers.ToArray())
 			{
 				observer.OnNext(value);
 			}

@@ -90,7 +90,8 @@ namespace Eltador.Integration.Reactivity
 
 			T value = Current;
 			
-			foreach (IObserver<T> observer in _observers)
+			// A copy is enumerated, so an observer may unsubscribe from inside OnNext.
+			foreach (IObserver<T> observer in _observers.ToArray())
 			{
 				observer.OnNext(value);
 			}
@@ -107,7 +108,7 @@ namespace Eltador.Integration.Reactivity
 				return;
 			}
 
-			foreach (IObserver<T> observer in _observers)
+			foreach (IObserver<T> observer in _observers.ToArray())
 			{
 				observer.OnNext(value);
 			}

@@ -200,7 +200,7 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         }
         finally
         {
-            // Runs even after removal. Release then meets a disposed semaphore and does nothing.
+            // Runs even after removal. Release then meets a disposed entry and does nothing.
             entry.Release();
         }
     }
@@ -674,7 +674,7 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
         // Taking the entry lock first means removal waits for any operation in progress on this
         // key.
         StorageEntry<TContent> entry = (await EnsureEntryAsync<TContent>(key, cancellationToken).ConfigureAwait(false)).Item1;
-        return await RemoveEntryAsync(entry, cancellationToken).ConfigureAwait(false);
+        return await RemoveEntryAsync(entry, cancellationToken, deleteFile: true).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -767,16 +767,21 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
                 return entry;
             }
         }
-        catch
+        catch (Exception exception)
         {
-            // A corrupt or unreadable file is deleted along with the entry, then the error is
-            // rethrown.
-            await RemoveEntryAsync(entry, cancellationToken).ConfigureAwait(false);
+            // A corrupt file is deleted along with the entry, then the error is rethrown. After
+            // any other failure, such as a cancelled or failed read, the file is kept for the next
+            // call to read again.
+            await RemoveEntryAsync(entry, cancellationToken, exception is JsonException).ConfigureAwait(false);
             throw;
         }
     }
 
-    private async Task<Boolean> RemoveEntryAsync<TContent>(StorageEntry<TContent> entry, CancellationToken cancellationToken)
+    /// <summary>
+    /// Deletes the key's file only when deleteFile is set. A failed call leaves it out, so the
+    /// entry leaves the map but the last saved value stays on disk.
+    /// </summary>
+    private async Task<Boolean> RemoveEntryAsync<TContent>(StorageEntry<TContent> entry, CancellationToken cancellationToken, Boolean deleteFile = false)
     {
         try
         {
@@ -786,7 +791,7 @@ public sealed class FileSystemObjectStorage : IObjectStorage, IDisposable, IAsyn
             entry.State = StorageEntryState.Disposed;
             entry.Content = default;
 
-            if (exists)
+            if (exists && deleteFile)
             {
                 _fileSystemProvider.Delete(entry.Path);
             }

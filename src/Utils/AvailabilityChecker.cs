@@ -102,7 +102,8 @@ namespace Eltador.Integration.Utils
         await socket.DisconnectAsync(reuseSocket: false, cts.Token).ConfigureAwait(continueOnCapturedContext: false);
         return AvailabilityStatus.Online;
       }
-      catch (Exception)
+      // The caller's own cancellation is rethrown; a timeout or failed connect reads Offline.
+      catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
       {
         return AvailabilityStatus.Offline;
       }

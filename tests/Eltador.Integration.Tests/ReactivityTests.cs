@@ -11,6 +11,9 @@ public class ReactivityTests
     {
         var value = new ObservableValue<int>(1);
         var seen = new List<string>();
+        // An observer that unsubscribes inside OnNext must not cut the others off.
+        IDisposable? once = null;
+        once = value.Subscribe(new ActionObserver<int>(_ => once!.Dispose()));
         value.Subscribe(new ActionObserver<int>(v => seen.Add($"{v}"), onComplete: () => seen.Add("done")), immediate: true);
         value.Update(2);
         value.Update(v => v + 1);
@@ -18,6 +21,8 @@ public class ReactivityTests
         Assert.Equal(["1", "2", "3"], seen);
         Assert.Equal(30, value.Current);
 
+        IDisposable? onTrigger = null;
+        onTrigger = value.Subscribe(new ActionObserver<int>(_ => onTrigger!.Dispose()));
         value.Trigger();
         value.Dispose();
         Assert.Equal(["1", "2", "3", "30", "done"], seen);
@@ -34,6 +39,8 @@ public class ReactivityTests
         var first = new List<int>();
         var second = new List<int>();
         int completions = 0;
+        IDisposable? once = null;
+        once = stream.Subscribe(new ActionObserver<int>(_ => once!.Dispose()));
         IDisposable subscription = stream.Subscribe(new ActionObserver<int>(first.Add, onComplete: () => completions++));
         stream.Subscribe(new ActionObserver<int>(second.Add, onComplete: () => completions++));
         stream.Push(1);

@@ -51,6 +51,22 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedReadsAndWritesOfAStoredKeyKeepItsFile()
+    {
+        await NewStorage().SetAsync("p", new Point(1, 2));
+        var storage = NewStorage();
+        using (new FileStream(Path.Combine(_folder, "p.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() => storage.GetAsync<Point>("p"));
+        }
+        Assert.Equal(new Point(1, 2), await storage.GetAsync<Point>("p"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => storage.AddOrUpdateAsync<Point>("p", new Point(0, 0), (_, _) => throw new InvalidOperationException()));
+        Assert.Equal(new Point(1, 2), await storage.GetAsync<Point>("p"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => storage.SetAsync<Point>("p", _ => throw new InvalidOperationException()));
+        Assert.Equal(new Point(1, 2), await NewStorage().GetAsync<Point>("p"));
+    }
+
+    [Fact]
     public async Task ConcurrentAddOrUpdateCallsOnOneKeyAllCount()
     {
         var storage = NewStorage();
