@@ -33,7 +33,7 @@ namespace Eltador.Integration.Utils
     public static AvailabilityStatus GetLocalStatus(EndPoint? endPoint)
     {
       // A null endpoint fails validation here before IsLoopbackOrAny is reached.
-      if (!EndPointUtils.ValidateEndpoint(endPoint!, out var port) || !EndPointUtils.IsLoopbackOrAny(endPoint))
+      if (!EndPointUtils.ValidateEndpoint(endPoint, out var port) || !EndPointUtils.IsLoopbackOrAny(endPoint))
       {
         return AvailabilityStatus.Unknown;
       }
@@ -86,7 +86,7 @@ namespace Eltador.Integration.Utils
     {
       // Only listeners bound to loopback or any-address count, so a port bound only to an external
       // interface reads as Offline.
-      return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any((IPEndPoint l) => l.Port == port && EndPointUtils.IsLoopbackOrAny(l.Address)) ? AvailabilityStatus.Online : AvailabilityStatus.Offline;
+      return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(l => l.Port == port && EndPointUtils.IsLoopbackOrAny(l.Address)) ? AvailabilityStatus.Online : AvailabilityStatus.Offline;
     }
 
     private static async Task<AvailabilityStatus> GetRemotePortAsync(EndPoint endPoint, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
